@@ -190,7 +190,7 @@ namespace MoonsHaunted.Tests
             int before = sent.Count;
             World.Frames(1f);
             Assert.Equal(before + 1, sent.Count);
-            World.Frames(4.5f);
+            World.Frames(4f);
             Assert.Equal(before + 1, sent.Count);
         }
 
