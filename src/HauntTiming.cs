@@ -1,7 +1,5 @@
 using Mono.Cecil;
 using Mono.Cecil.Cil;
-using MonoMod.RuntimeDetour;
-using UnityEngine;
 
 namespace MoonsHaunted
 {

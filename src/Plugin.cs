@@ -11,7 +11,6 @@ using RoR2.Items;
 using UnityEngine.Networking;
 using BepInEx.Logging;
 using BepInEx.Configuration;
-using System.Linq;
 
 namespace MoonsHaunted
 {

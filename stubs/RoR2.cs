@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using RoR2.Items;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.SceneManagement;
