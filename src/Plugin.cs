@@ -113,13 +113,13 @@ namespace MoonsHaunted
                     PurchaseEnabled));
                 Stage.onServerStageBegin += StageBegin;
                 hauntingReady = true;
-                base.Logger.LogInfo("Moon's Haunted 1.0.5 loaded. Server activates five " +
+                Logger.LogInfo("Moon's Haunted 1.0.5 loaded. Server activates five " +
                     "hidden haunting stacks per moon player.");
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 DisposeHooks();
-                base.Logger.LogError(ex);
+                Logger.LogError(ex);
                 MoonTargets.Shutdown();
                 hauntingReady = false;
             }
@@ -308,7 +308,7 @@ namespace MoonsHaunted
             if (current != startOnMoon.Value)
             {
                 startOnMoon.Value = current;
-                base.Logger.LogInfo("Host lobby Start on Moon changed to " + current);
+                Logger.LogInfo("Host lobby Start on Moon changed to " + current);
             }
             GUI.Label(new Rect(24f, 72f, width - 24f, 38f),
                 "Next run skips directly to Commencement.\n" +
@@ -351,10 +351,10 @@ namespace MoonsHaunted
             testWarpSent = true;
             if (!moon)
             {
-                base.Logger.LogError("Testing travel failed: moon2 scene is unavailable.");
+                Logger.LogError("Testing travel failed: moon2 scene is unavailable.");
                 return;
             }
-            base.Logger.LogInfo("Start on Moon testing enabled: host is advancing all players to moon2.");
+            Logger.LogInfo("Start on Moon testing enabled: host is advancing all players to moon2.");
             run.AdvanceStage(moon);
         }
 
@@ -365,7 +365,7 @@ namespace MoonsHaunted
             if (hauntingReady && OnMoon())
             {
                 int added = MoonTargets.Prepare();
-                if (added > 0) base.Logger.LogDebug("Prepared " + added +
+                if (added > 0) Logger.LogDebug("Prepared " + added +
                     " more moon targets.");
                 // Synchronize runs at most five times per second. Prepare still runs every frame.
                 if (Time.unscaledTime >= nextSync)
@@ -389,7 +389,7 @@ namespace MoonsHaunted
                 activated.Clear();
                 succeeded.Clear();
                 nextReport.Clear();
-                base.Logger.LogInfo("Scene=" + name + "; role=" +
+                Logger.LogInfo("Scene=" + name + "; role=" +
                     (lastServer ? "server/host" : "client") + "; moon bonus=" +
                     (OnMoon() && lastServer));
             }
@@ -410,7 +410,7 @@ namespace MoonsHaunted
                 {
                     try { RefreshStacks.Invoke(null, new object[] { body }); }
                     catch (Exception ex) {
-                        base.Logger.LogError(ex);
+                        Logger.LogError(ex);
                         hauntingReady = false;
                         DisposeHooks();
                         MoonTargets.Shutdown();
