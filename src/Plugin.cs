@@ -213,8 +213,7 @@ namespace MoonsHaunted
             // Every cooldown read in the method is wrapped, not only the first one. The behavior
             // is left on the stack so that ScaleCooldown can check whether it belongs to a moon
             // player.
-            while (cursor.TryGotoNext(MoveType.After,
-                x => HauntTiming.IsCooldownRead(x)))
+            while (cursor.TryGotoNext(MoveType.After, HauntTiming.IsCooldownRead))
             {
                 cursor.Emit(OpCodes.Ldarg_0);
                 cursor.EmitDelegate<Func<float, HexHauntingBehaviour, float>>(ScaleCooldown);
