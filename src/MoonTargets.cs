@@ -213,7 +213,7 @@ namespace MoonsHaunted
         private static void RefreshKey(MoonHauntTarget marker)
         {
             NetworkIdentity identity=marker.GetComponent<NetworkIdentity>();
-            if(!identity||identity.netId.Value==0U)
+            if(!identity||identity.netId.Value==0)
             {
                 return;
             }
@@ -240,7 +240,7 @@ namespace MoonsHaunted
         private static string MakeKey(Transform target)
         {
             NetworkIdentity identity=target.GetComponent<NetworkIdentity>();
-            if(identity&&identity.netId.Value!=0U)
+            if(identity&&identity.netId.Value!=0)
             {
                 return "net:"+identity.netId.Value;
             }
@@ -280,7 +280,7 @@ namespace MoonsHaunted
                 names.Add(Uri.EscapeDataString(current.name)+"#"+ordinal);
             }
             names.Reverse();
-            return "scene:"+target.gameObject.scene.name+"/"+string.Join("/",names.ToArray());
+            return "scene:"+target.gameObject.scene.name+"/"+string.Join("/",names);
         }
 
         private static void RegisterClients()
@@ -336,7 +336,7 @@ namespace MoonsHaunted
 
                     // Seats without an assigned network id are kept but not sent, as clients could
                     // not look them up.
-                    if(seat.netId.Value==0U)
+                    if(seat.netId.Value==0)
                     {
                         continue;
                     }
